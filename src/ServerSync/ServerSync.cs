@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using BepInEx;
@@ -107,4 +108,44 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
 internal class ConfigurationManagerAttributes
 {
     [UsedImplicitly] public bool? ReadOnly = false;
+}
+
+[PublicAPI]
+internal class ConfigSync
+{
+    public readonly string Name;
+    public string DisplayName;
+    public string CurrentVersion;
+    public string MinimumRequiredVersion;
+    public event Action<bool> SourceOfTruthChanged;
+
+    private readonly HashSet<OwnConfigEntryBase> allConfigs = new();
+    private readonly HashSet<CustomSyncedValueBase> allCustomValues = new();
+
+    public ConfigSync(string name)
+    {
+        Name = name;
+    }
+
+    public bool IsSourceOfTruth
+    {
+        get;
+        private set
+        {
+            field = value;
+            SourceOfTruthChanged?.Invoke(value);
+        }
+    } = true;
+
+    public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+    {
+        var syncedEntry = new SyncedConfigEntry<T>(configEntry);
+        allConfigs.Add(syncedEntry);
+        return syncedEntry;
+    }
+
+    public void AddCustomValue(CustomSyncedValueBase customValue)
+    {
+        allCustomValues.Add(customValue);
+    }
 }

@@ -144,7 +144,6 @@ public static class Input
             Down.Add(key);
     }
 
-    public static bool GetKey(KeyCode key) => Held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     internal static void EndFrame() => Down.Clear();
 }

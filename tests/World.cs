@@ -1,23 +1,23 @@
 using System.IO;
-using BepInEx;
-using BepInEx.Bootstrap;
 using Hacking;
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests;
 
-// The plug-in loads once a process, as in the game, in a fresh folder of its own.
+// The plug-in loads once a process, in a fresh folder of its own, into the world the example builds.
 internal static class World
 {
-    public static readonly BaseUnityPlugin Plugin;
-
     static World()
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-        Plugin = Chainloader.LoadPlugin(typeof(Plugin).Assembly);
-        new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        Program.Start();
     }
+
+    public static Configuration Config => Plugin.Configuration;
+
+    public static (Player, Door, Container) Place(float armor = 0) => Program.Place(armor);
+
+    public static float Skill(Player player) => player.GetSkillFactor(Plugin.HackingSkill) * 100;
 }

@@ -237,7 +237,7 @@ internal class Hackable : MonoBehaviour
         {
             if (__instance.m_nview != null && __instance.m_nview.IsValid() && __instance.m_nview.IsOwner() &&
                 __instance.TakeInput() && __instance.GetHoverObject() != null &&
-                UnityEngine.Input.GetKey(Plugin.Configuration.HackKey.Value))
+                UnityEngine.Input.GetKeyDown(Plugin.Configuration.HackKey.Value))
             {
                 __instance.GetHoverObject().GetComponentInParent<Hackable>()?.StartHacking(__instance);
             }

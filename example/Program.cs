@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using BepInEx.Bootstrap;
 using Hacking;
 using UnityEngine;
@@ -17,16 +18,26 @@ internal static class Program
         string Option(string name, string fallback) => Array.IndexOf(args, name) is var i and >= 0 ? args[i + 1] : fallback;
 
         var key = Enum.Parse<KeyCode>(Option("--key", "H"), true);
+        var server = Option("--connect", ":0").Split(':');
         Localization.instance.SetLanguage(Option("--language", "English"));
-        Start();
+        Start(server[0] == "" ? null : server[0], int.Parse(Option("--server", server[1])));
+        if (args.Contains("--server"))
+            Console.WriteLine($"Serving on port {ZNet.instance.m_port}");
+        while (args.Contains("--server")) // a dedicated server runs until it is stopped
+        {
+            Time.Step(0.1f);
+            Thread.Sleep(100);
+        }
+
+        PrintSettings("in force");
 
         foreach (var prefab in ObjectDB.instance.m_items.Where(i => i.name.StartsWith("Picklock_")))
         {
-            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            var recipe = ObjectDB.instance.GetRecipe(prefab.GetComponent<ItemDrop>().m_itemData);
-            var resources = recipe.m_resources.Select(r => $"{(r.m_resItem == null ? "?" : r.m_resItem.name)} x{r.m_amount}");
-            Console.WriteLine($"{prefab.name}: {Localization.instance.Localize(shared.m_name)}, stack {shared.m_maxStackSize}\n  {shared.m_description}");
-            Console.WriteLine($"  recipe: {recipe.m_amount} from {string.Join(", ", resources)}, {(recipe.m_enabled ? "enabled" : "disabled")}");
+            var item = prefab.GetComponent<ItemDrop>().m_itemData;
+            var recipe = ObjectDB.instance.GetRecipe(item);
+            var resources = recipe.m_resources.Select(r => $"{r.m_resItem?.name ?? "?"} x{r.m_amount}");
+            Console.WriteLine($"{Localization.instance.Localize(item.m_shared.m_name)}, stack {item.m_shared.m_maxStackSize}: {item.m_shared.m_description}" +
+                              $"\n  recipe: {recipe.m_amount} from {string.Join(", ", resources)}, enabled {recipe.m_enabled}");
         }
 
         var (player, door, chest) = Place(float.Parse(Option("--armor", "0"), CultureInfo.InvariantCulture));
@@ -34,32 +45,54 @@ internal static class Program
         {
             Console.WriteLine($"\n> {target.name}: {Hover(target)}\n> Holding {key} for 6 s");
             Hack(player, target, key);
-            Console.WriteLine($"> Door: {Hover(door)}, state {door.m_nview.GetZDO().GetInt("state")}");
-            Console.WriteLine($"> Dropped: {string.Join(", ", ItemDrop.s_instances.Select(d => $"{d.name} x{d.m_itemData.m_stack}"))}");
-            Console.WriteLine($"> Chest holds: {chest.m_nview.GetZDO().GetString("items", "(not saved)")}");
-            Console.WriteLine($"> Picklocks left: {player.GetAmmoItem().m_stack}, skill {player.GetSkillFactor(Plugin.HackingSkill) * 100:0.##}");
-            Console.WriteLine($"> {target.name}: {Hover(target)}");
+            Console.WriteLine($"> Door state {door.m_nview.GetZDO().GetInt("state")}, picklocks left {player.GetAmmoItem().m_stack}, " +
+                              $"skill {player.GetSkillFactor(Plugin.HackingSkill) * 100:0.##}\n> Chest saved: {chest.m_nview.GetZDO().GetString("items")}" +
+                              $"\n> Dropped: {string.Join(", ", ItemDrop.s_instances.Select(d => $"{d.name} x{d.m_itemData.m_stack}"))}\n> {target.name}: {Hover(target)}");
         }
 
         Console.WriteLine($"\n> {Plugin.Configuration.HackBlockTime.Value + 2} s later");
         for (var i = 0; i < Plugin.Configuration.HackBlockTime.Value + 2; i++)
             Time.Step(1);
         Console.WriteLine($"> {door.name}: {Hover(door)}\n> {chest.name}: {Hover(chest)}");
+        if (ZNet.instance.m_peers.Count == 0)
+            return;
+        ZNet.instance.Disconnect(ZNet.instance.m_peers[0]);
+        PrintSettings("after disconnecting");
     }
 
-    private static string Hover(Component target) =>
-        (target is Door door ? door.GetHoverText() : ((Container)target).GetHoverText()).Replace("\n", " ");
+    private static void PrintSettings(string when)
+    {
+        var config = Plugin.Configuration;
+        Console.WriteLine($"Settings {when}: Key {config.HackKey.Value}, Block time {config.HackBlockTime.Value}, " +
+                          $"Stack {config.PicklocksStack.Value}, Copper picklock chance {config.PicklockCopperChance.Value}");
+    }
+
+    private static string Hover(dynamic target) => ((string)target.GetHoverText()).Replace("\n", " ");
 
     // Loads the plug-in, then builds the game's side and starts its network, where the plug-in applies its settings.
-    internal static void Start()
+    internal static void Start(string host = null, int port = 0)
     {
         Chainloader.LoadPlugin(typeof(Plugin).Assembly);
         new GameObject("ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange([new("vfx_bowl_AddItem"), new("sfx_lootspawn")]);
         var objectDB = new GameObject("ObjectDB") { activeSelf = false };
         objectDB.AddComponent<ObjectDB>().m_items.AddRange(VanillaItems.Select(Item));
         objectDB.SetActive(true);
-        new GameObject("ZNet").AddComponent<ZNet>();
-        Time.Step(1);
+        StartNetwork(host, port);
+    }
+
+    // Single-player without a port; a server listening on the port; a client of host:port, until the server answers.
+    internal static ZNet StartNetwork(string host, int port)
+    {
+        var network = new GameObject("ZNet").AddComponent<ZNet>();
+        network.m_host = host;
+        network.m_port = port;
+        for (var i = 0; i == 0 || i < 500 && network.m_peers.Exists(p => !p.IsReady()); i++)
+        {
+            Time.Step(1);
+            Thread.Sleep(10);
+        }
+
+        return network;
     }
 
     private static GameObject Item(string name)

@@ -18,7 +18,6 @@ namespace BepInEx
     {
         public string GUID { get; } = GUID;
         public string Name { get; } = Name;
-        public string Version { get; } = Version;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -49,9 +48,7 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource(string sourceName)
     {
-        public string SourceName { get; } = sourceName;
-
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogMessage(object data) => Log("Message", data);
         public void LogDebug(object data) => Log("Debug", data);
@@ -100,12 +97,10 @@ namespace BepInEx.Configuration
             {
                 text.AppendLine($"[{section.Key}]").AppendLine();
                 foreach (var entry in section)
-                    text.AppendLine($"## {entry.Description.Description}")
-                        .AppendLine($"# Default value: {TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType)}")
-                        .AppendLine($"{entry.Definition.Key} = {entry.GetSerializedValue()}").AppendLine();
+                    text.AppendLine($"## {entry.Description.Description}").AppendLine($"{entry.Definition.Key} = {entry.GetSerializedValue()}").AppendLine();
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text.ToString());
         }
     }

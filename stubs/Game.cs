@@ -1,8 +1,11 @@
-// Stand-in for the game's own classes that the plug-in calls (global namespace, public as in a publicized
-// game assembly). One world in this process: the local player owns every object, RPCs run at once.
+// Stand-in for the game's classes that the plug-in calls (public, as in a publicized game assembly). The
+// local player owns every object, whose RPCs run at once; ZNet connects a server and its clients over TCP.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -12,9 +15,7 @@ public class Player : MonoBehaviour
     public static bool m_debugMode;
     public ZNetView m_nview;
     public List<MinorActionData> m_actionQueue = new();
-    public float m_actionQueuePause;
-    public float m_maxInteractDistance = 5f;
-    public float m_bodyArmor;
+    public float m_actionQueuePause, m_maxInteractDistance = 5f, m_bodyArmor;
     public GameObject m_hovering;
     public ItemDrop.ItemData m_ammoItem;
     private readonly Inventory m_inventory = new();
@@ -52,7 +53,7 @@ public class Player : MonoBehaviour
 
     public class MinorActionData
     {
-        public enum ActionType { Equip, Unequip, Reload }
+        public enum ActionType { Equip }
 
         public ActionType m_type;
         public string m_animation, m_progressText;
@@ -80,11 +81,7 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
 
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        m_inventory.Add(item);
-        return true;
-    }
+    public void AddItem(ItemDrop.ItemData item) => m_inventory.Add(item);
 
     public void RemoveItem(ItemDrop.ItemData item, int amount)
     {
@@ -100,19 +97,16 @@ public class Inventory
 
 public class ItemDrop : MonoBehaviour
 {
-    // The items dropped in the world.
     public static readonly List<ItemDrop> s_instances = new();
     public ItemData m_itemData = new();
 
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    public static void DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var drop = new GameObject(item.m_shared.m_name).AddComponent<ItemDrop>();
         drop.transform.position = position;
-        drop.transform.rotation = rotation;
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
         s_instances.Add(drop);
-        return drop;
     }
 
     public class ItemData
@@ -300,9 +294,131 @@ public static class Utils
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    public string m_host; // the server a client connects to; null on a server
+    public int m_port; // where a server listens or a client connects; 0: no network
+    public readonly List<ZNetPeer> m_peers = new();
+    private readonly int m_uid = UnityEngine.Random.Range(1, int.MaxValue);
+    private TcpListener m_listener;
 
     private void Awake() => instance = this;
-    public void Start() { }
-    public void RPC_PeerInfo() { }
+    public bool IsServer() => m_host == null;
     public double GetTimeSeconds() => Time.time;
+
+    public void Start()
+    {
+        if (m_port == 0)
+            return;
+        if (IsServer())
+            (m_listener = new TcpListener(IPAddress.Any, m_port)).Start();
+        else
+            OnNewConnection(new ZNetPeer(new ZRpc(new TcpClient(m_host, m_port))));
+    }
+
+    private void Update()
+    {
+        while (m_listener?.Pending() == true)
+            OnNewConnection(new ZNetPeer(new ZRpc(m_listener.AcceptTcpClient())));
+        foreach (var peer in m_peers.Where(p => !p.m_rpc.Update()).ToList())
+            Disconnect(peer);
+    }
+
+    public void OnNewConnection(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (!IsServer())
+            SendPeerInfo(peer.m_rpc);
+    }
+
+    // The client sends its peer info first; the server answers with its own.
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        m_peers.Find(p => p.m_rpc == rpc).m_uid = pkg.ReadInt();
+        if (IsServer())
+            SendPeerInfo(rpc);
+    }
+
+    private void SendPeerInfo(ZRpc rpc)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(m_uid);
+        rpc.Invoke("PeerInfo", pkg);
+    }
+
+    public void Disconnect(ZNetPeer peer)
+    {
+        peer.m_rpc.m_socket.Close();
+        m_peers.Remove(peer);
+    }
+}
+
+public class ZNetPeer(ZRpc rpc)
+{
+    public readonly ZRpc m_rpc = rpc;
+    public int m_uid;
+    public bool IsReady() => m_uid != 0;
+}
+
+// Messages over a TCP connection: each a length, the method's name and its one argument.
+public class ZRpc(TcpClient socket)
+{
+    public readonly TcpClient m_socket = socket;
+    private readonly Dictionary<string, Delegate> m_functions = new();
+
+    public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = f;
+
+    public void Invoke(string method, object parameter)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(method);
+        if (parameter is ZPackage package)
+            pkg.Write(package);
+        else
+            pkg.Write((string)parameter);
+        var data = pkg.GetArray();
+        m_socket.GetStream().Write([.. BitConverter.GetBytes(data.Length), .. data]);
+    }
+
+    // Runs the messages that have come in, on the host's frame; false once the connection is closed.
+    public bool Update()
+    {
+        var reader = new BinaryReader(m_socket.GetStream());
+        while (m_socket.Connected && m_socket.Available > 0)
+        {
+            var pkg = new ZPackage(reader.ReadBytes(reader.ReadInt32()));
+            var f = m_functions.GetValueOrDefault(pkg.ReadString());
+            f?.DynamicInvoke(this, f.GetType().GetGenericArguments()[1] == typeof(string) ? pkg.ReadString() : pkg.ReadPackage());
+        }
+
+        return m_socket.Connected && !(m_socket.Client.Poll(0, SelectMode.SelectRead) && m_socket.Available == 0);
+    }
+}
+
+public class ZPackage
+{
+    private readonly MemoryStream m_stream = new();
+    private readonly BinaryWriter m_writer;
+    private readonly BinaryReader m_reader;
+
+    public ZPackage(byte[] data = null)
+    {
+        m_stream.Write(data ?? []);
+        m_stream.Position = 0;
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+
+    public void Write(string data) => m_writer.Write(data);
+    public void Write(int data) => m_writer.Write(data);
+
+    public void Write(ZPackage pkg)
+    {
+        m_writer.Write(pkg.GetArray().Length);
+        m_writer.Write(pkg.GetArray());
+    }
+
+    public string ReadString() => m_reader.ReadString();
+    public int ReadInt() => m_reader.ReadInt32();
+    public ZPackage ReadPackage() => new(m_reader.ReadBytes(m_reader.ReadInt32()));
+    public byte[] GetArray() => m_stream.ToArray();
 }

@@ -12,26 +12,23 @@ namespace Jotunn.Configs
 {
     public class ItemConfig
     {
-        public string Name { get; set; }
-        public string CraftingStation { get; set; }
-        public int Amount { get; set; } = 1;
-        public bool Enabled { get; set; } = true;
-        public RequirementConfig[] Requirements { get; set; } = [];
+        public string Name, CraftingStation;
+        public int Amount = 1;
+        public bool Enabled = true;
+        public RequirementConfig[] Requirements = [];
     }
 
     public class RequirementConfig(string item, int amount)
     {
-        public string Item { get; set; } = item;
-        public int Amount { get; set; } = amount;
+        public string Item = item;
+        public int Amount = amount;
     }
 
     public class SkillConfig
     {
-        public string Identifier { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public float IncreaseStep { get; set; }
-        public Sprite Icon { get; set; }
+        public string Identifier, Name, Description;
+        public float IncreaseStep;
+        public Sprite Icon;
     }
 }
 
@@ -39,9 +36,9 @@ namespace Jotunn.Entities
 {
     public class CustomItem
     {
-        public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
-        public ItemConfig Config { get; }
+        public readonly GameObject ItemPrefab;
+        public readonly ItemDrop ItemDrop;
+        public readonly ItemConfig Config;
 
         public CustomItem(AssetBundle assetBundle, string assetName, bool fixReference, ItemConfig itemConfig)
         {

@@ -18,8 +18,6 @@ public class Sprite : Object;
 
 public class Transform
 {
-    public GameObject gameObject;
-    public Transform parent;
     public Vector3 position;
     public Quaternion rotation = Quaternion.identity;
     public Vector3 forward = Vector3.forward;
@@ -31,8 +29,11 @@ public class GameObject : Object
     public bool activeSelf = true;
     private readonly List<Component> components = new();
 
-    public GameObject() => transform.gameObject = this;
-    public GameObject(string name) : this() => this.name = name;
+    public GameObject()
+    {
+    }
+
+    public GameObject(string name) => this.name = name;
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -56,7 +57,7 @@ public class GameObject : Object
 
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-    public T GetComponentInParent<T>() => GetComponent<T>() ?? (transform.parent == null ? default : transform.parent.gameObject.GetComponentInParent<T>());
+    public T GetComponentInParent<T>() => GetComponent<T>(); // no hierarchy here: each object stands alone
 }
 
 public class Component : Object
@@ -174,8 +175,7 @@ public struct Vector3(float x, float y, float z)
 
 public struct Quaternion
 {
-    public float x, y, z, w;
-    public static Quaternion identity => new() { w = 1 };
+    public static Quaternion identity => default;
 }
 
 public static class Mathf

@@ -13,16 +13,8 @@ public class HackTests
     private static ItemDrop.ItemData Picklock(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
 
     [Fact]
-    public void StartingTheNetworkAppliesTheSettings()
-    {
-        World.Config.PicklocksStack.Value = 7;
-        World.Config.PicklockCopperChance.Value = 45;
-        World.Config.PicklockIronRecipe.Value = "Iron:5,Nothing:2";
-        World.Config.PicklockSilverRecipe.Value = "Silver";
-        try
+    public void StartingTheNetworkAppliesTheSettings() => World.With(() =>
         {
-            ZNet.instance.Start();
-
             var copper = Picklock("Picklock_Copper");
             Assert.Equal(7, copper.m_shared.m_maxStackSize);
             Assert.Contains("45%", copper.m_shared.m_description);
@@ -31,16 +23,8 @@ public class HackTests
             Assert.True(recipe.m_enabled);
             Assert.False(ObjectDB.instance.GetRecipe(Picklock("Picklock_Iron")).m_enabled);
             Assert.False(ObjectDB.instance.GetRecipe(Picklock("Picklock_Silver")).m_enabled);
-        }
-        finally
-        {
-            World.Config.PicklocksStack.Value = 20;
-            World.Config.PicklockCopperChance.Value = 50;
-            World.Config.PicklockIronRecipe.Value = "Iron:5,DeerHide:5";
-            World.Config.PicklockSilverRecipe.Value = "Silver:5,WolfPelt:5";
-            ZNet.instance.Start();
-        }
-    }
+        }, (World.Config.PicklocksStack, 7), (World.Config.PicklockCopperChance, 45),
+        (World.Config.PicklockIronRecipe, "Iron:5,Nothing:2"), (World.Config.PicklockSilverRecipe, "Silver"));
 
     [Fact]
     public void HoverOffersTheHackInsideAWardThenShowsTheTimeLeft()
@@ -53,15 +37,13 @@ public class HackTests
     }
 
     [Fact]
-    public void HackingADoorOpensItAwayFromTheHackerUntilItResets()
-    {
-        var (player, door, _) = World.Place();
-        var hackable = door.GetComponent<Hackable>();
-        Player.m_debugMode = true;
-        World.Config.HackBlockTime.Value = 10;
-        try
+    public void HackingADoorOpensItAwayFromTheHackerUntilItResets() => World.With(() =>
         {
+            var (player, door, _) = World.Place();
+            var hackable = door.GetComponent<Hackable>();
+            Player.m_debugMode = true;
             Program.Hack(player, door, KeyCode.H);
+            Player.m_debugMode = false;
             Assert.Equal(1, door.m_nview.GetZDO().GetInt("state"));
             Assert.Equal(9, player.GetAmmoItem().m_stack);
             Assert.Equal(12, World.Skill(player), 3);
@@ -71,13 +53,7 @@ public class HackTests
                 Time.Step(1);
             Assert.Equal(0, door.m_nview.GetZDO().GetInt("state"));
             Assert.False(hackable.IsHacked());
-        }
-        finally
-        {
-            Player.m_debugMode = false;
-            World.Config.HackBlockTime.Value = 3600;
-        }
-    }
+        }, (World.Config.HackBlockTime, 10));
 
     [Fact]
     public void HackingAGuardedChestDropsPartOfItsStacksAndSavesIt()
@@ -86,14 +62,8 @@ public class HackTests
         player.RaiseSkill(Plugin.HackingSkill, 100);
         ItemDrop.s_instances.Clear();
         Player.m_debugMode = true;
-        try
-        {
-            Program.Hack(player, chest, KeyCode.H);
-        }
-        finally
-        {
-            Player.m_debugMode = false;
-        }
+        Program.Hack(player, chest, KeyCode.H);
+        Player.m_debugMode = false;
 
         var left = chest.GetInventory().GetAllItems();
         Assert.InRange(ItemDrop.s_instances.Count, 1, 10);
@@ -118,11 +88,7 @@ public class HackTests
         player.GetSEMan().m_statusEffects.Add("Staff_shield");
         Assert.Equal(0.1875f, hackable.GetHackChance(player), 3);
 
-        World.Config.ItemChancesCustom.Value = "wood_door:40";
-        ZNet.instance.Start();
-        Assert.Equal(0.075f, hackable.GetHackChance(player), 3);
-        World.Config.ItemChancesCustom.Value = "";
-        ZNet.instance.Start();
+        World.With(() => Assert.Equal(0.075f, hackable.GetHackChance(player), 3), (World.Config.ItemChancesCustom, "wood_door:40"));
 
         Player.m_debugMode = true;
         Assert.Equal(1f, hackable.GetHackChance(player));
@@ -134,11 +100,7 @@ public class HackTests
     }
 
     [Fact]
-    public void AFailedHackKeepsTheDoorShutAndCannotBeRetriedBeforeTheReset()
-    {
-        World.Config.PicklockCopperChance.Value = 0;
-        ZNet.instance.Start();
-        try
+    public void AFailedHackKeepsTheDoorShutAndCannotBeRetriedBeforeTheReset() => World.With(() =>
         {
             var (player, door, _) = World.Place();
             Program.Hack(player, door, KeyCode.H);
@@ -148,13 +110,7 @@ public class HackTests
             Program.Hack(player, door, KeyCode.H);
             Assert.Equal(9, player.GetAmmoItem().m_stack);
             Assert.Equal(3, World.Skill(player), 3);
-        }
-        finally
-        {
-            World.Config.PicklockCopperChance.Value = 50;
-            ZNet.instance.Start();
-        }
-    }
+        }, (World.Config.PicklockCopperChance, 0));
 
     [Fact]
     public void OnlyAGuardedChestGetsHackable()

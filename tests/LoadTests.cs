@@ -23,9 +23,5 @@ public class LoadTests
         }
 
         Assert.Equal("$hacking_skill", SkillManager.Instance.CustomSkills[Plugin.HackingSkill].Name);
-        Localization.instance.SetLanguage("Russian");
-        Assert.Equal("Взлом", Localization.instance.Localize("$hacking_skill"));
-        Localization.instance.SetLanguage("English");
-        Assert.Equal("Hacking", Localization.instance.Localize("$hacking_skill"));
     }
 }

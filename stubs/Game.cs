@@ -318,8 +318,9 @@ public class ZNet : MonoBehaviour
     {
         while (m_listener?.Pending() == true)
             OnNewConnection(new ZNetPeer(new ZRpc(m_listener.AcceptTcpClient())));
-        foreach (var peer in m_peers.Where(p => !p.m_rpc.Update()).ToList())
-            Disconnect(peer);
+        foreach (var peer in m_peers.ToList())
+            if (!peer.m_rpc.Update())
+                Disconnect(peer);
     }
 
     public void OnNewConnection(ZNetPeer peer)

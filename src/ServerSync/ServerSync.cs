@@ -161,9 +161,11 @@ internal class ConfigSync
 
     private void Broadcast()
     {
-        if (ZNet.instance != null && ZNet.instance.IsServer())
-            foreach (var peer in ZNet.instance.m_peers)
-                peer.m_rpc.Invoke(Name + " ConfigSync", Package());
+        if (ZNet.instance == null || !ZNet.instance.IsServer())
+            return;
+        var package = Package();
+        foreach (var peer in ZNet.instance.m_peers)
+            peer.m_rpc.Invoke(Name + " ConfigSync", package);
     }
 
     private ZPackage Package()

@@ -38,7 +38,7 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        /// <summary>Starts the [BepInPlugin] class of a plug-in assembly on a GameObject, as BepInEx does.</summary>
+        // Starts the [BepInPlugin] class of a plug-in assembly on a GameObject, as BepInEx does.
         public static BaseUnityPlugin LoadPlugin(Assembly assembly) =>
             (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(assembly.GetTypes().Single(t => t.IsDefined(typeof(BepInPlugin))));
     }

@@ -21,8 +21,15 @@ public class Player : MonoBehaviour
     private readonly Inventory m_inventory = new();
     private readonly SEMan m_seman = new();
     private readonly Dictionary<Skills.SkillType, float> m_skills = new();
+    private static readonly List<Player> s_players = new();
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_players.Add(this);
+    }
+
+    public static List<Player> GetAllPlayers() => s_players;
     public void Update() => UpdateActionQueue(Time.deltaTime);
 
     // Runs the first queued action for its duration, then drops it.
@@ -229,6 +236,7 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
+    public long GetOwner() => 0;
     private T Get<T>(string name, T defaultValue) => m_values.TryGetValue(name, out var value) ? (T)value : defaultValue;
 }
 

@@ -132,6 +132,6 @@ namespace Jotunn.Managers
 
 namespace Jotunn.Utils
 {
-    // Plugin.cs imports this namespace; nothing in it is called.
+    // Imported by Plugin.cs; nothing in it is called.
     public static class AssetUtils;
 }

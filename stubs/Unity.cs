@@ -122,7 +122,7 @@ public static class Time
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
 
-    /// <summary>The host runs one frame of dt seconds.</summary>
+    // The host runs one frame of dt seconds.
     public static void Step(float dt)
     {
         deltaTime = dt;
@@ -136,7 +136,7 @@ public static class Input
 {
     private static readonly HashSet<KeyCode> Held = new(), Down = new();
 
-    /// <summary>The host presses a key and holds it, or lets it go.</summary>
+    // The host presses a key and holds it, or lets it go.
     public static void SetKey(KeyCode key, bool held)
     {
         if (!held)

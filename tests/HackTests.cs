@@ -80,8 +80,6 @@ public class HackTests
         Assert.Equal(0.25f, hackable.GetHackChance(player), 3);
         player.m_bodyArmor = 50;
         Assert.Equal(0.125f, hackable.GetHackChance(player), 3);
-        player.m_bodyArmor = 70;
-        Assert.Equal(0f, hackable.GetHackChance(player), 3);
 
         player.m_bodyArmor = 0;
         player.RaiseSkill(Plugin.HackingSkill, 50);

@@ -14,7 +14,7 @@ internal class Hackable : MonoBehaviour
     private const Player.MinorActionData.ActionType HackingAction = (Player.MinorActionData.ActionType)100;
 
     private StringBuilder _builder = new();
-    public Action<float> OnHacked;
+    public Action<float, long> OnHacked;
     public Action OnReset;
 
     private ZNetView _view;
@@ -82,7 +82,7 @@ internal class Hackable : MonoBehaviour
         _view.InvokeRPC(uid, RpcHackResponse, hacked);
         
         if (hacked)
-            OnHacked?.Invoke(factor);
+            OnHacked?.Invoke(factor, uid);
     }
 
     private void RPC_HackResponse(long uid, bool success)
@@ -280,10 +280,10 @@ internal class Hackable : MonoBehaviour
         private static void Door_Awake(Door __instance)
         {
             var hackable = __instance.gameObject.AddComponent<Hackable>();
-            hackable.OnHacked = factor =>
+            hackable.OnHacked = (factor, uid) =>
             {
                 var doorPos = __instance.transform.position;
-                var hackerPos = Player.m_localPlayer.transform.position;
+                var hackerPos = Player.GetAllPlayers().Find(p => p.m_nview.GetZDO().GetOwner() == uid).transform.position;
                 var direction = (hackerPos - doorPos).normalized;
                 
                 __instance.Open(direction);
@@ -307,7 +307,7 @@ internal class Hackable : MonoBehaviour
                 return;
 
             var hackable = __instance.gameObject.AddComponent<Hackable>();
-            hackable.OnHacked = factor =>
+            hackable.OnHacked = (factor, _) =>
             {
                 var uniqueItems =
                     Mathf.Lerp(1, Plugin.Configuration.MaxItemsFromChest.Value, factor);
@@ -320,7 +320,7 @@ internal class Hackable : MonoBehaviour
 
                     var item = __instance.GetInventory().GetAllItems().GetRandom();
                     var maxItemsTaken = Mathf.Max(1, (int)(item.m_stack * Plugin.Configuration.MaxStackFromChest.Value));
-                    var amountTaken = UnityEngine.Random.Range(1, maxItemsTaken);
+                    var amountTaken = UnityEngine.Random.Range(1, maxItemsTaken + 1);
                     
                     __instance.GetInventory().RemoveItem(item, amountTaken);
                     ItemDrop.DropItem(item, amountTaken,

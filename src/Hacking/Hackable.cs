@@ -247,7 +247,7 @@ internal class Hackable : MonoBehaviour
         [HarmonyPrefix]
         private static void Player_UpdateActionQueue(Player __instance, float dt)
         {
-            if (__instance.m_actionQueuePause > 0.0 ||
+            if (__instance.m_actionQueuePause > 0 ||
                 __instance.InAttack() ||
                 __instance.m_actionQueue.Count == 0)
                 return;
